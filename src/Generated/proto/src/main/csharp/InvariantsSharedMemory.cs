@@ -71,7 +71,6 @@ public sealed class InvariantsSharedMemory : IDisposable
                     invariants.CalculateSize(),
                     MemoryMappedFileAccess.ReadWrite,
                     MemoryMappedFileOptions.None,
-                    null,
                     HandleInheritability.Inheritable);
 
 
