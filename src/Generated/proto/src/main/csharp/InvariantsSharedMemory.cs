@@ -87,9 +87,8 @@ public sealed class InvariantsSharedMemory : IDisposable
                 Array.Resize(ref invariantsBytes, invariantsCapacity);
                 accessor.Write(invariantsBytes, 0, invariantsBytes.Length);
 
-                var invariantsDto = new InvariantsSharedMemory(
+                return new InvariantsSharedMemory(
                             memoryMappedFile, invariants.CalculateSize());
-                return invariantsDto;
             }
             catch (Exception exc)
             {
