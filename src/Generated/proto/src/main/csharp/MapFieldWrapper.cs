@@ -11,7 +11,7 @@ namespace Google.Play.Games.ProtobufUtils
 {
 
 /// <summary>
-/// Concrete implementation of IMapField for a Protobuf typed key/value map
+/// Concrete implementation of IMapFieldWrapper for a Protobuf typed key/value map
 /// usually tucked inside of a Message.
 /// </summary>
 /// <typeparam name="TId">
